@@ -1,0 +1,3 @@
+namespace Launcher;
+
+public record LaunchPayload(string AppName);

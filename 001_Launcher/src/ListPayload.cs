@@ -1,0 +1,3 @@
+namespace Launcher;
+
+public record ListPayload(string Platform, string Directory);

@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace Launcher;
+
+public record Request(string Id, string Method, JsonElement? Payload);

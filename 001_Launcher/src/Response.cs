@@ -1,0 +1,3 @@
+namespace Launcher;
+
+public record Response(string id, string type, object result);

@@ -1,0 +1,3 @@
+namespace Launcher;
+
+public record UninstallPayload(string AppName, string Directory);

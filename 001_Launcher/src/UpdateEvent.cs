@@ -1,0 +1,3 @@
+namespace Launcher;
+
+public record UpdateEvent(string type, string @event, object payload);

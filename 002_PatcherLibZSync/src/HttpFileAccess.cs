@@ -1,0 +1,36 @@
+using System.Net.Http;
+
+namespace PatcherLib.ZSync;
+
+public class HttpFileAccess
+{
+    /// <summary>
+    /// One shared client for all instances; relative paths resolve against this base address.
+    /// </summary>
+    private readonly static HttpClient HttpClient = new() { Timeout = TimeSpan.FromMinutes(10), BaseAddress = new Uri("https://autopatcher.services.example")};
+    private readonly string _authHeader;
+
+    public HttpFileAccess(string authHeader = "")
+    {
+        _authHeader = authHeader;
+    }
+
+    /// <summary>
+    /// Headers are read first and success is checked before the body is read; a non-success status
+    /// throws.
+    /// </summary>
+    public async Task<byte[]?> FetchFileAsync(string remotePath, CancellationToken token)
+    {
+        // Backslashes become slashes so Windows-style relative paths work as URL paths.
+        var request = new HttpRequestMessage(HttpMethod.Get, remotePath.Replace('\\', '/'));
+        var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        response.EnsureSuccessStatusCode();
+
+        return await response.Content.ReadAsByteArrayAsync(token);
+    }
+
+    public async Task<string> FetchStringAsync(string remotePath, CancellationToken token)
+    {
+        return await HttpClient.GetStringAsync(remotePath.Replace('\\', '/'), token);
+    }
+}
