@@ -11,6 +11,6 @@ public class FilePatchProgress
     private string _fileName = string.Empty;
     public string FileName { set => _fileName = value; }
     private long _rate;
-    public long Rate { get => _rate; }
+    public long Rate { get => _rate; set => _rate = value; }
     public bool IsFinished { get; set; }
 }

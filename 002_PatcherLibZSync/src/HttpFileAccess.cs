@@ -5,9 +5,10 @@ namespace PatcherLib.ZSync;
 public class HttpFileAccess
 {
     /// <summary>
-    /// One shared client for all instances; relative paths resolve against this base address.
+    /// One shared client for all instances; relative paths resolve against this base address,
+    /// the AUTOPATCHER_URL environment variable when it is set.
     /// </summary>
-    private readonly static HttpClient HttpClient = new() { Timeout = TimeSpan.FromMinutes(10), BaseAddress = new Uri("https://autopatcher.services.example")};
+    private readonly static HttpClient HttpClient = new() { Timeout = TimeSpan.FromMinutes(10), BaseAddress = new Uri(Environment.GetEnvironmentVariable("AUTOPATCHER_URL") ?? "https://autopatcher.services.example")};
     private readonly string _authHeader;
 
     public HttpFileAccess(string authHeader = "")

@@ -4,19 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace Autoupdater.Models;
 
-public class GameInfo
-{
-    /// <summary>
-    /// Empty defaults mean fields missing from the JSON come back as empty strings or lists, not
-    /// null.
-    /// </summary>
-    public string Name { get; set; } = "";
-    public List<string> Platforms { get; set; } = new();
-    public string Image { get; set; } = "";
-    public bool Installed { get; set; }
-    public bool UpdateAvailable { get; set; }
-}
-
 public class AutoIndexEntry
 {
     /// <summary>
@@ -29,16 +16,17 @@ public class AutoIndexEntry
     public string Type { get; set; } = "";
 }
 
-/// <summary>
-/// Positional records are deserialized through their constructors, and ErrorMessage may be null.
-/// </summary>
-public record UpdateResult(string AppName, bool Success, string? ErrorMessage);
-public record UninstallResult(string AppName, bool WasInstalled, bool Success, string? ErrorMessage);
+public enum Platform { Win64, Linux, macOSUniversal }
 
 // Progress / Log payloads
 public record LogPayload(string Message, string Level);
 public record UpdateProgressPayload(float Progress, int CompletedFiles, int TotalFiles);
-public record OperationStatusPayload(string AppName, string Status, string? Message);
+
+/// <summary>
+/// One progress event: Event is "status", "progress" or "log", with its OperationStatusPayload,
+/// UpdateProgressPayload or LogPayload.
+/// </summary>
+public record AutoupdaterEvent(string Event, object Payload);
 
 /// <summary>
 /// Replaces runtime reflection with compile-time generated code.

@@ -92,8 +92,8 @@ public class ProgressRenderer
             Console.SetCursorPosition(0, top);
             Console.WriteLine($"Status: {finished}/{totalFiles} Dateien abgeschlossen.");
 
-            // Only unfinished files are listed, so the finished branch below is never taken here.
-            foreach (var (path, progress) in progressData.Where(pair => !pair.Value.IsFinished))
+            // Every file is listed, finished ones with their finished row.
+            foreach (var (path, progress) in progressData)
             {
                 string relPath = Path.GetRelativePath(basePath, path);
                 string line;
@@ -115,8 +115,7 @@ public class ProgressRenderer
                 }
                 Console.WriteLine(line.PadRight(Console.WindowWidth - 1));
             }
-            // This counts all entries, finished ones included, so it can exceed the number of
-            // lines written above.
+            // One line was written above for each entry.
             int currentDisplayedLines = progressData.Count;
 
             // Blanks leftover rows when fewer lines are shown than in the previous frame.

@@ -1,0 +1,3 @@
+namespace Launcher;
+
+public record UpdatePayload(string AppName, string Platform, string Directory);
