@@ -169,12 +169,18 @@ internal class Program
             return;
         }
 
+        string workingDirectory = Path.Combine(Directory.GetCurrentDirectory(), payload.AppName);
+        // The patcher installs files without permissions, and elsewhere than on Windows the app's .exe must be executable.
+        string executable = Path.Combine(workingDirectory, payload.AppName + ".exe");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
+
         System.Diagnostics.Process process = new()
         {
             StartInfo = new()
             {
                 FileName = payload.AppName + ".exe",
-                WorkingDirectory = Path.Combine(Directory.GetCurrentDirectory(), payload.AppName),
+                WorkingDirectory = workingDirectory,
                 UseShellExecute = true
             }
         };
