@@ -14,8 +14,9 @@ public static class Replacer
     {
         string path = Path.Combine(currentDirectory, executableName);
         string oldPath = path + ".old";
+        // The earlier launcher may still be exiting, and then its file can't be deleted yet.
         try { File.Delete(oldPath); }
-        catch (IOException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
         byte[]? newest;
         try
