@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using System.Text.Json;
 using Autoupdater.Models;
@@ -65,5 +66,32 @@ public class PatcherTests(UpdateServer server)
 
         await Assert.ThrowsAsync<HttpRequestException>(() => patcher.PatchAsync(target, manifest, default).WaitAsync(TimeSpan.FromSeconds(30)));
         await patcher.PatchAsync(target, new AppManifest(), default).WaitAsync(TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
+    public async Task SendsItsAuthorizationHeaderWithEveryFetch()
+    {
+        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        string url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context = await listener.GetContextAsync();
+                context.Response.StatusCode = context.Request.Headers["Authorization"] == "Bearer key" ? 200 : 401;
+                context.Response.OutputStream.Write("protected"u8);
+                context.Response.Close();
+            }
+        });
+        var access = new HttpFileAccess("Bearer key");
+
+        Assert.Equal("protected"u8.ToArray(), await access.FetchFileAsync(url + "blocks/x.block", default));
+        Assert.Equal("protected", await access.FetchStringAsync(url + "manifest.json", default));
+        await Assert.ThrowsAsync<HttpRequestException>(() => new HttpFileAccess().FetchFileAsync(url + "blocks/x.block", default));
     }
 }

@@ -175,7 +175,7 @@ internal class Program
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(executable, File.GetUnixFileMode(executable) | UnixFileMode.UserExecute);
 
-        System.Diagnostics.Process process = new()
+        using System.Diagnostics.Process process = new()
         {
             StartInfo = new()
             {

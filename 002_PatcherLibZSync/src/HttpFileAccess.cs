@@ -23,8 +23,10 @@ public class HttpFileAccess
     public async Task<byte[]?> FetchFileAsync(string remotePath, CancellationToken token)
     {
         // Backslashes become slashes so Windows-style relative paths work as URL paths.
-        var request = new HttpRequestMessage(HttpMethod.Get, remotePath.Replace('\\', '/'));
-        var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+        using var request = new HttpRequestMessage(HttpMethod.Get, remotePath.Replace('\\', '/'));
+        if (_authHeader != "")
+            request.Headers.TryAddWithoutValidation("Authorization", _authHeader);
+        using var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
 
         return await response.Content.ReadAsByteArrayAsync(token);
@@ -32,6 +34,12 @@ public class HttpFileAccess
 
     public async Task<string> FetchStringAsync(string remotePath, CancellationToken token)
     {
-        return await HttpClient.GetStringAsync(remotePath.Replace('\\', '/'), token);
+        using var request = new HttpRequestMessage(HttpMethod.Get, remotePath.Replace('\\', '/'));
+        if (_authHeader != "")
+            request.Headers.TryAddWithoutValidation("Authorization", _authHeader);
+        using var response = await HttpClient.SendAsync(request, token);
+        response.EnsureSuccessStatusCode();
+
+        return await response.Content.ReadAsStringAsync(token);
     }
 }

@@ -139,7 +139,7 @@ public class ProgressRenderer
         // Pushes the cursor past the drawn area so later output does not overwrite it.
         Console.SetCursorPosition(0, top);
 
-        for (int i = 0; i < Console.WindowHeight - top; i++)
+        for (int i = 0; i < Math.Max(Console.WindowHeight - top, lastLineCount + 1); i++)
         {
             Console.WriteLine();
         }
