@@ -19,13 +19,13 @@ public class ProgressRenderer
     {
         string[] suf = { "B", "KB", "MB", "GB", "TB" };
         int i = 0;
-        decimal dblBytes = bytes;
-        while (Math.Round(dblBytes / 1024) >= 1 && i < suf.Length - 1)
+        decimal size = bytes;
+        while (Math.Round(size / 1024) >= 1 && i < suf.Length - 1)
         {
-            dblBytes /= 1024;
+            size /= 1024;
             i++;
         }
-        return $"{dblBytes:n1} {suf[i]}";
+        return $"{size:n1} {suf[i]}";
     }
 
     protected static string FormatRate(long bytesPerSecond) => FormatBytes(bytesPerSecond) + "/s";
@@ -62,7 +62,7 @@ public class ProgressRenderer
             int finished = progressData.Values.Count(p => p.IsFinished);
             // With zero total files the progress stays 0 and the loop below runs until
             // cancellation, since the finish check needs a positive total.
-            float progress = totalFiles > 0 ? (float)finished / (float)totalFiles : 0f;
+            float progress = totalFiles > 0 ? (float)finished / totalFiles : 0f;
 
             var snapshot = new ProgressSnapshot(finished, totalFiles, progress);
 
