@@ -10,7 +10,6 @@ public class FilePatchProgress
     public long BytesProcessed { get; set; }
     private string _fileName = string.Empty;
     public string FileName { set => _fileName = value; }
-    private long _rate;
-    public long Rate { get => _rate; set => _rate = value; }
+    public long Rate { get; set; }
     public bool IsFinished { get; set; }
 }
