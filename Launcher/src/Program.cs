@@ -30,9 +30,8 @@ internal class Program
 
         Console.WriteLine($"Serving Angular app at {url}");
 
-        var title = "Launcher";
         var window = new PhotinoWindow()
-            .SetTitle(title)
+            .SetTitle("Launcher")
             .SetUseOsDefaultSize(true)
             .Center()
             .SetResizable(true)
