@@ -71,10 +71,10 @@ public class PatcherTests(UpdateServer server)
     [Fact]
     public async Task SendsItsAuthorizationHeaderWithEveryFetch()
     {
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        string url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop();
+        var portProbe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        portProbe.Start();
+        string url = $"http://127.0.0.1:{((IPEndPoint)portProbe.LocalEndpoint).Port}/";
+        portProbe.Stop();
         using var listener = new HttpListener();
         listener.Prefixes.Add(url);
         listener.Start();
